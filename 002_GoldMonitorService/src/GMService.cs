@@ -1,5 +1,5 @@
-using GoldMonitorService.Controllers;
-using shared.Helper;
+using GLProtector.Controllers;
+using GoldLimiterShared.Helpers;
 using System.ComponentModel;
 using System.ServiceProcess;
 

@@ -344,6 +344,7 @@ namespace Broker
 
             Logger.LogError("Unable to read from a non-opened stream");
 
+            MemHelper.SeekToBegin();
             MemHelper.Write(0);
 
             responseUpdatedHandle.Set();

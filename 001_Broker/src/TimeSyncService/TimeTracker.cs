@@ -194,7 +194,7 @@ namespace TimeSyncService
             {
                 // Creates a 1024-byte shared block under the timer file name; only the first 8
                 // bytes are written.
-                sharedMemory = new GLProtector.Helpers.SharedMemoryHelper(Strings.file_name_service_timer, 1024);
+                sharedMemory = new GLProtector.Helpers.SharedMemoryHelper(TimerServiceName, 1024);
                 sharedMemory.Create();
 
                 tickClock = new Timing.TickClock();
