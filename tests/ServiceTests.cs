@@ -29,21 +29,34 @@ namespace ServiceHost.Tests
         public void LspClientWritesAndReadsAFileThroughTheBroker()
         {
             var client = new LspClient();
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
+            string path = Path.Combine(FileHelper.ApplicationProgramDataFolder, Guid.NewGuid() + ".bin");
             byte[] data = Encoding.ASCII.GetBytes("brokered bytes");
-            byte[] name = Encoding.Unicode.GetBytes(path);
 
-            Assert.Equal(1, client.Send(1, m => { m.Write((int)FileMode.CreateNew); m.Write((int)FileAccess.ReadWrite); m.Write((int)FileShare.None); m.Write(0); m.Write(path.Length); m.Write(name, name.Length); }));
+            Assert.Equal(1, client.Open(path, FileMode.CreateNew));
             Assert.Equal(1, client.Send(3, m => { m.Write(data.Length); m.Write(data, data.Length); }));
             Assert.Equal(1, client.Send(4, m => { m.Write(0L); m.Write((int)SeekOrigin.Begin); }));
             byte[] read = null;
             Assert.Equal(1, client.Send(5, m => m.Write(100), m => read = m.ReadBytes(m.ReadInt())));
             Assert.Equal(data, read);
+            // A negative size fails, and the broker goes on serving.
+            Assert.Equal(0, client.Send(5, m => m.Write(-1)));
             Assert.Equal(1, client.Send(2, m => { }));
             Assert.Equal(data, File.ReadAllBytes(path));
+
+            // A read larger than the shared memory gets what fits after the answer's status and size.
+            File.WriteAllBytes(path, new byte[150000]);
+            client.Key += 1;
+            Assert.Equal(1, client.Open(path, FileMode.Open));
+            Assert.Equal(1, client.Send(5, m => m.Write(200000), m => read = m.ReadBytes(m.ReadInt())));
+            Assert.Equal(102400 - 8, read.Length);
+            Assert.Equal(1, client.Send(2, m => { }));
             File.Delete(path);
 
+            // Files outside the program's folder are not opened, and reads on that key fail.
+            string outside = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
             client.Key += 1;
+            Assert.Equal(0, client.Open(outside, FileMode.CreateNew));
+            Assert.False(File.Exists(outside));
             Assert.Equal(0, client.Send(5, m => m.Write(100)));
         }
 
@@ -202,6 +215,12 @@ namespace ServiceHost.Tests
                         return false;
                     }
                 }));
+            }
+
+            public int Open(string path, FileMode mode)
+            {
+                byte[] name = Encoding.Unicode.GetBytes(path);
+                return Send(1, m => { m.Write((int)mode); m.Write((int)FileAccess.ReadWrite); m.Write((int)FileShare.None); m.Write(0); m.Write(path.Length); m.Write(name, name.Length); });
             }
 
             /// <summary>

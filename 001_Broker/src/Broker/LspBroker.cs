@@ -133,6 +133,12 @@ namespace Broker
                     CleanStreams();
                 }
 
+                foreach (var hd in oFileHandles.Values)
+                {
+                    hd.Stream().Close();
+                }
+                oFileHandles.Clear();
+
                 MemHelper.Close();
 
                 memoryUpdatedHandle.Close();
@@ -192,24 +198,31 @@ namespace Broker
 
             bool res = false;
 
-            switch (command)
+            try
             {
-                case BrokerOperation.OpenFileStream:
-                    res = OpenFileStream();
-                    break;
-                case BrokerOperation.CloseFileStream:
-                    res = CloseFileStream();
-                    break;
-                case BrokerOperation.ReadFromFileStream:
-                    res = ReadFromFileStream();
-                    brokerAckHandle.WaitOne(2000, false);
-                    return;
-                case BrokerOperation.SeekFileStreamPos:
-                    res = SeekFileStreamPos();
-                    break;
-                case BrokerOperation.WriteToFileStream:
-                    res = WriteToFileStream();
-                    break;
+                switch (command)
+                {
+                    case BrokerOperation.OpenFileStream:
+                        res = OpenFileStream();
+                        break;
+                    case BrokerOperation.CloseFileStream:
+                        res = CloseFileStream();
+                        break;
+                    case BrokerOperation.ReadFromFileStream:
+                        res = ReadFromFileStream();
+                        brokerAckHandle.WaitOne(2000, false);
+                        return;
+                    case BrokerOperation.SeekFileStreamPos:
+                        res = SeekFileStreamPos();
+                        break;
+                    case BrokerOperation.WriteToFileStream:
+                        res = WriteToFileStream();
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex);
             }
 
             MemHelper.SeekToBegin();
@@ -268,6 +281,15 @@ namespace Broker
 
                 try
                 {
+                    // Only files inside the program's folder are served.
+                    fileName = Path.GetFullPath(Path.Combine(FileHelper.ApplicationProgramDataFolder, fileName));
+                    if (!fileName.StartsWith(FileHelper.ApplicationProgramDataFolder + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                    {
+                        Logger.LogError("Unable to open a file outside the program folder: {0}", fileName);
+
+                        return false;
+                    }
+
                     fileS = new FileStream(fileName, fileMode, fileAccess, fileShare);
 
                     var hd = new BrokeredFile(fileS, timeOut);
@@ -316,7 +338,8 @@ namespace Broker
         {
             string streamKey = ReadStreamKey();
 
-            Int32 sizeToRead = MemHelper.ReadInt();
+            // The answer's status and size come before the bytes in the shared memory.
+            Int32 sizeToRead = Math.Min(MemHelper.ReadInt(), SHARED_MEM_SIZE - 8);
 
             byte[] readBytes = new byte[sizeToRead];
 
