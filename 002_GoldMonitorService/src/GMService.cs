@@ -15,6 +15,7 @@ namespace GoldMonitorService
             // With pausing disabled, the service control manager offers only start and stop for
             // this service.
             this.CanPauseAndContinue = false;       // 不能被暫停或恢復        
+            this.CanShutdown = true;
         }
 
         /// <summary>

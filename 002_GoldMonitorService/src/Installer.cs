@@ -68,8 +68,10 @@ namespace GoldMonitorService
         /// </summary>
         private void Installer_Committed(object sender, InstallEventArgs e)
         {
-            var controller = new ServiceController("GMService");
-            controller.Start();
+            using (var controller = new ServiceController(this.serviceInstaller.ServiceName))
+            {
+                controller.Start();
+            }
         }
 
         /// <summary>

@@ -23,6 +23,7 @@ namespace GLProtector
             InitializeComponent();
             // Pausing is disabled, so the service can only be started or stopped.
             this.CanPauseAndContinue = false;
+            this.CanShutdown = true;
             // Set up a handler for unhandled exceptions.
             AppDomain currentDomain = AppDomain.CurrentDomain;
             // Records crash details in the log before the runtime terminates the process. This

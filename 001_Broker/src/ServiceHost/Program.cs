@@ -24,6 +24,10 @@ namespace ServiceHost
             {
                 Logger.LogException(ex);
             }
+            finally
+            {
+                controller.Close();
+            }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -46,8 +46,8 @@ namespace SiteUpdate
                     {
                         Logger.LogNotice(StringLookup.GetString(486));
 
-                        string downloadPath = Path.Combine(FileHelper.ApplicationProgramDataFolder, Path.GetTempFileName());
-                        string backupPath = Path.Combine(FileHelper.ApplicationProgramDataFolder, Path.GetTempFileName() + StringLookup.GetString(546));
+                        string downloadPath = Path.Combine(FileHelper.ApplicationProgramDataFolder, Path.GetRandomFileName());
+                        string backupPath = Path.Combine(FileHelper.ApplicationProgramDataFolder, Path.GetRandomFileName() + StringLookup.GetString(546));
 
                         client.DownloadFile(DatabaseUrl, downloadPath);
 
@@ -90,7 +90,7 @@ namespace SiteUpdate
             }
             finally
             {
-                client = null;
+                client.Dispose();
                 DatabaseWatcher.GetInstance().SetWatcherEnabled(true);
             }
         }

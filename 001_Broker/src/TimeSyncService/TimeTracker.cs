@@ -8,8 +8,9 @@ using GoldLimiterShared.Helpers;
 namespace TimeSyncService
 {
     /// <summary>
-    /// Keeps its own clock. It is seeded once from network time, or from the system clock as a
-    /// fallback, then advanced by tick count and published to shared memory every second.
+    /// Keeps its own clock. It is seeded from network time, or from the system clock as a
+    /// fallback, at start and at each resync attempt, then advanced by tick count and published
+    /// to shared memory every second.
     /// </summary>
     class TimeTracker
     {
@@ -96,9 +97,10 @@ namespace TimeSyncService
                 {
                     // Port 13 is the daytime protocol; the whole reply is read as text until the
                     // server closes.
-                    System.IO.StreamReader reader = new System.IO.StreamReader((new System.Net.Sockets.TcpClient(servers[random.Next(0, servers.Length)], 13)).GetStream());
-                    response = reader.ReadToEnd();
-                    reader.Close();
+                    using (System.IO.StreamReader reader = new System.IO.StreamReader((new System.Net.Sockets.TcpClient(servers[random.Next(0, servers.Length)], 13)).GetStream()))
+                    {
+                        response = reader.ReadToEnd();
+                    }
                     // The reply is parsed only when it is longer than 47 characters and carries
                     // the expected marker at offset 38. Any other reply falls through to the next
                     // attempt.
@@ -207,8 +209,8 @@ namespace TimeSyncService
                 {
                     // Decimal division keeps fractions; for example 2500 ms gives 2.5 seconds.
                     elapsedSeconds = tickClock.GetElapsedMs(startTick) / TickIntervalMs;
-                    // The time is always recomputed from startTime plus tick elapsed, so system
-                    // clock changes do not move it.
+                    // The time is always recomputed from startTime plus tick elapsed since the
+                    // last seed, so system clock changes do not move it between seeds.
                     currentTime = startTime + elapsedSeconds;
                     secondsSinceSync = elapsedSeconds;
                     System.Threading.Thread.Sleep(TickIntervalMs);
@@ -217,7 +219,8 @@ namespace TimeSyncService
                     // passes the threshold.
                     if (!networkTimeReceived && secondsSinceSync > resyncThreshold)
                     {
-                        currentTime = this.GetUnixTime();
+                        currentTime = startTime = this.GetUnixTime();
+                        startTick = tickClock.CaptureTickCount();
                         if (!networkTimeReceived)
                         {
                             resyncThreshold = ResyncIntervalSeconds;

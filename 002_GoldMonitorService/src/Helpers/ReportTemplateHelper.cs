@@ -47,8 +47,10 @@ namespace GoldMonitorService.Helpers
             // caller receives an empty string rather than an exception.
             if (stream != null)
             {
-                var reader = new StreamReader(stream);
-                template = reader.ReadToEnd();
+                using (var reader = new StreamReader(stream))
+                {
+                    template = reader.ReadToEnd();
+                }
             }
 
             return template;
