@@ -282,8 +282,9 @@ namespace Broker
                 try
                 {
                     // Only files inside the program's folder are served.
-                    fileName = Path.GetFullPath(Path.Combine(FileHelper.ApplicationProgramDataFolder, fileName));
-                    if (!fileName.StartsWith(FileHelper.ApplicationProgramDataFolder + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                    string folder = FileHelper.ApplicationProgramDataFolder;
+                    fileName = Path.GetFullPath(Path.Combine(folder, fileName));
+                    if (!fileName.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.Ordinal))
                     {
                         Logger.LogError("Unable to open a file outside the program folder: {0}", fileName);
 
