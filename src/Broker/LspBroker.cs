@@ -23,7 +23,6 @@ namespace Broker
 
         private static LspBroker _instance;
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static LspBroker GetInstance()
         {
             if (_instance == null)
@@ -41,13 +40,11 @@ namespace Broker
 
         private Dictionary<string, BrokeredFile> oFileHandles;
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public LspBroker()
         {
             oFileHandles = new Dictionary<string, BrokeredFile>();
         }
        
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void RunBroker()
         {
             Thread.Sleep(1000);
@@ -157,7 +154,6 @@ namespace Broker
             Logger.LogNotice("Stopped");
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void Stop()
         {
             continueRunning = false;
@@ -165,7 +161,6 @@ namespace Broker
         }
 
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void CleanStreams()
         {
             var itemsToRemove = new List<string>();
@@ -189,7 +184,6 @@ namespace Broker
 
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void ProcessCommand()
         {
             MemHelper.SeekToBegin();
@@ -232,7 +226,6 @@ namespace Broker
             brokerAckHandle.WaitOne(2000, false);
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private string ComputeStreamKeyFromId(int timeStamp, int processId)
         {
             using (var md5Hash = MD5.Create())
@@ -252,7 +245,6 @@ namespace Broker
 
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private string ReadStreamKey()
         {
             int timeStamp = MemHelper.ReadInt();
@@ -261,7 +253,6 @@ namespace Broker
             return ComputeStreamKeyFromId(timeStamp, processId);
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private bool OpenFileStream()
         {
             string streamKey = ReadStreamKey();
@@ -315,7 +306,6 @@ namespace Broker
 
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private bool CloseFileStream()
         {
             string streamKey = ReadStreamKey();
@@ -334,7 +324,6 @@ namespace Broker
             return false;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private bool ReadFromFileStream()
         {
             string streamKey = ReadStreamKey();
@@ -378,7 +367,6 @@ namespace Broker
 
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private bool SeekFileStreamPos()
         {
             string streamKey = ReadStreamKey();
@@ -411,7 +399,6 @@ namespace Broker
 
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private bool WriteToFileStream()
         {
             string streamKey = ReadStreamKey();
@@ -452,27 +439,22 @@ namespace Broker
             private FileStream fs;
             private int timeOutInMs;
 
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             public FileStream Stream()
             {
                 return fs;
             }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             private void SetFileStream(FileStream _fs)
             {
                 fs = _fs;
             }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             public int IdleTimeout()
             {
                 return timeOutInMs;
             }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             private void SetTimeOut(int _timeOut)
             {
                 timeOutInMs = _timeOut;
             }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             public bool IsExpired()
             {
                 if (IdleTimeout() > 0)
@@ -485,7 +467,6 @@ namespace Broker
                 return false;
             }
 
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             public BrokeredFile(FileStream _fs, int _timeOut)
             {
                 SetFileStream(_fs);
@@ -493,7 +474,6 @@ namespace Broker
                 RefreshAccessTime();
             }
 
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             public void RefreshAccessTime()
             {
                 previousStamp = (long) TimeTracker.GetInstance().GetCurrentValue();

@@ -3,7 +3,6 @@ using GLProtector;
 using GLProtector.Controllers;
 using System;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Security.AccessControl;
 using GoldLimiterShared.Helpers;
@@ -17,7 +16,6 @@ namespace GLProtector
     {
         private IContainer components = null;
         
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public GLProtector()
         {
             InitializeComponent();
@@ -30,32 +28,27 @@ namespace GLProtector
             // handler cannot prevent the termination.
             currentDomain.UnhandledException += new UnhandledExceptionEventHandler(this.OnUnhandledException);
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             // ExceptionObject need not be an Exception, so ToString is used rather than a cast.
             Logger.LogError(Strings.service_crash + e.ExceptionObject.ToString(), new object[0]);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnStart(string[] args)
         {
             MainServiceController.Instance.Start();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnShutdown()
         {
             // Machine shutdown stops the service through the same path as a normal stop.
             MainServiceController.Instance.Stop();
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnStop()
         {
             MainServiceController.Instance.Stop();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void Dispose(bool disposing)
         {
             if (disposing && components != null)
@@ -67,7 +60,6 @@ namespace GLProtector
             base.Dispose(disposing);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void InitializeComponent()
         {
             this.ServiceName = Strings.GLProtector;

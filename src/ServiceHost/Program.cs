@@ -10,7 +10,6 @@ namespace ServiceHost
 {
     internal static class Program
     {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void StartServiceAndWait(string serviceName, int timeoutInMs)
         {
             var controller = new ServiceController(serviceName);
@@ -30,7 +29,6 @@ namespace ServiceHost
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void Main(string[] args)
         {
             try

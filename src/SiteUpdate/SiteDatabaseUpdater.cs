@@ -21,7 +21,6 @@ namespace SiteUpdate
         private bool isRunning;
         private long currentVersion;
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static SiteDatabaseUpdater GetInstance()
         {
             if (_instance == null)
@@ -32,7 +31,6 @@ namespace SiteUpdate
             return _instance;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal void CheckForUpdate()
         {
             var client = new WebClient();
@@ -95,7 +93,6 @@ namespace SiteUpdate
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void SaveTimeStamp()
         {
             try
@@ -110,7 +107,6 @@ namespace SiteUpdate
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void LoadTimeStamp()
         {
             try
@@ -132,7 +128,6 @@ namespace SiteUpdate
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void Run()
         {
             isRunning = true;
@@ -165,7 +160,6 @@ namespace SiteUpdate
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void Stop()
         {
             isRunning = false;

@@ -1,7 +1,6 @@
 using System;
 using System.Net.Sockets;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using GoldLimiterShared.Helpers;
 
@@ -36,14 +35,12 @@ namespace TimeSyncService
         Timing.TickClock tickClock;
         GLProtector.Helpers.SharedMemoryHelper sharedMemory;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public TimeTracker()
         {
             // Makes the first retry due after InitialResyncSeconds.
             resyncThreshold = InitialResyncSeconds;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static TimeTracker GetInstance()
         {
             // Not locked; concurrent first calls can create separate instances.
@@ -54,19 +51,16 @@ namespace TimeSyncService
             return instance;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal GetCurrentValue()
         {
             return currentTime;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetCurrentValue(decimal value)
         {
             currentTime = value;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         // Get the network time
         private DateTime GetNetworkTime(bool toLocalTime)
         {
@@ -140,7 +134,6 @@ namespace TimeSyncService
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private double GetNetworkUnixTime()
         {
             Logger.LogNotice(Strings.nt_time_sync_init, new object[0]);
@@ -158,7 +151,6 @@ namespace TimeSyncService
                 return span.TotalSeconds;
             }
         }
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private decimal GetUnixTime()
         {
             try
@@ -173,7 +165,6 @@ namespace TimeSyncService
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void WriteCurrentTime()
         {
             sharedMemory.SeekToBegin();
@@ -185,7 +176,6 @@ namespace TimeSyncService
         /// <summary>
         /// Blocks the calling thread until Stop is called.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Start()
         {
             //Подождем минимальным интервал, что б shared memory объект успел проинициализироваться в потоке службы
@@ -239,7 +229,6 @@ namespace TimeSyncService
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Stop()
         {
             isRunning = false;

@@ -1,7 +1,6 @@
 using System;
 using System.Security;
 using System.Security.Cryptography;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using GoldLimiterShared.Helpers;
 
@@ -13,7 +12,6 @@ namespace Timing
     /// </summary>
     class TickClock
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal GetUnixTime()
         {
             // Same 1970 baseline and clamping to 0 as the network path, so both sources are
@@ -36,7 +34,6 @@ namespace Timing
 
         private int startTickCount;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int CaptureTickCount()
         {
             // Also stored in startTickCount; callers pass the returned value to GetElapsedMs.
@@ -44,7 +41,6 @@ namespace Timing
             return startTickCount;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public decimal GetElapsedMs(int startTick)
         {
             // Int subtraction is unchecked by default, so the difference stays correct across
