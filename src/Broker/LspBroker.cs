@@ -268,7 +268,7 @@ namespace Broker
 
             if (!oFileHandles.ContainsKey(streamKey))
             {
-                System.IO.FileStream fileS;
+                FileStream fileS;
 
                 try
                 {

@@ -17,7 +17,7 @@ namespace DatabaseGuard
         private const int CheckIntervalMs = 180000; //180000 i.e 3 minutes
         static DatabaseWatcher instance;
         bool isRunning;
-        System.IO.FileSystemWatcher watcher;
+        FileSystemWatcher watcher;
         readonly object syncRoot = new object();
 
         // Single tone
@@ -44,15 +44,15 @@ namespace DatabaseGuard
         {
             try
             {
-                if (System.IO.File.Exists(GoldLimiterShared.Helpers.FileHelper.SitesDatabaseLocation))
+                if (File.Exists(FileHelper.SitesDatabaseLocation))
                 {
                     // Overwrites the previous backup, so only the most recent copy is kept.
-                    System.IO.File.Copy(GoldLimiterShared.Helpers.FileHelper.SitesDatabaseLocation, GoldLimiterShared.Helpers.FileHelper.BackupSitesDatabaseLocation, true);
+                    File.Copy(FileHelper.SitesDatabaseLocation, FileHelper.BackupSitesDatabaseLocation, true);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                GoldLimiterShared.Helpers.Logger.LogException(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -62,11 +62,11 @@ namespace DatabaseGuard
             {
                 // There is no existence check here. RunGuard only calls this after confirming the
                 // file exists, and a missing file just logs an exception.
-                System.IO.File.Copy(GoldLimiterShared.Helpers.FileHelper.PermissionsLocation, GoldLimiterShared.Helpers.FileHelper.BackupPermissionLocation, true);
+                File.Copy(FileHelper.PermissionsLocation, FileHelper.BackupPermissionLocation, true);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                GoldLimiterShared.Helpers.Logger.LogException(ex);
+                Logger.LogException(ex);
             }
         }
         private void RestoreSitesDatabase()
@@ -75,16 +75,16 @@ namespace DatabaseGuard
             {
                 // With no backup to copy from, a fresh database is requested from the site updater
                 // instead.
-                if (File.Exists(GoldLimiterShared.Helpers.FileHelper.BackupSitesDatabaseLocation))
+                if (File.Exists(FileHelper.BackupSitesDatabaseLocation))
                 {
-                    System.IO.File.Copy(GoldLimiterShared.Helpers.FileHelper.BackupSitesDatabaseLocation, GoldLimiterShared.Helpers.FileHelper.SitesDatabaseLocation, true);
+                    File.Copy(FileHelper.BackupSitesDatabaseLocation, FileHelper.SitesDatabaseLocation, true);
                 }
                 else
                 {
                     SiteUpdate.SiteDatabaseUpdater.GetInstance().CheckForUpdate();
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.LogException(ex);
             }
@@ -94,16 +94,16 @@ namespace DatabaseGuard
         {
             try
             {
-                if (System.IO.File.Exists(GoldLimiterShared.Helpers.FileHelper.BackupPermissionLocation))
+                if (File.Exists(FileHelper.BackupPermissionLocation))
                 {
                     // overwrite is false, so a permissions file that already exists is never
                     // replaced. The copy then throws, and the exception is logged.
-                    System.IO.File.Copy(GoldLimiterShared.Helpers.FileHelper.BackupPermissionLocation, GoldLimiterShared.Helpers.FileHelper.PermissionsLocation, false);
+                    File.Copy(FileHelper.BackupPermissionLocation, FileHelper.PermissionsLocation, false);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                GoldLimiterShared.Helpers.Logger.LogException(ex);
+                Logger.LogException(ex);
             }
         }
 
@@ -167,7 +167,7 @@ namespace DatabaseGuard
         public void RunGuard()
         {
             isRunning = true;
-            Logger.LogNotice(Strings.db_protector_start, new object[0]);
+            Logger.LogNotice(Strings.db_protector_start);
             //Начать следить за папкой LSP с настройками.
             StartWatching();
             try
@@ -177,7 +177,7 @@ namespace DatabaseGuard
                     // Sleep for defined time period and restore database if it is missing in location.
                     Thread.Sleep(CheckIntervalMs);
                     //Создадим бэкапы если файлы есть
-                    if (System.IO.File.Exists(GoldLimiterShared.Helpers.FileHelper.SitesDatabaseLocation))
+                    if (File.Exists(FileHelper.SitesDatabaseLocation))
                     {
                         BackupSitesDatabase();
                     }
@@ -185,7 +185,7 @@ namespace DatabaseGuard
                     {
                         RestoreSitesDatabase();
                     }
-                    if (System.IO.File.Exists(GoldLimiterShared.Helpers.FileHelper.PermissionsLocation))
+                    if (File.Exists(FileHelper.PermissionsLocation))
                     {
                         BackupPermissions();
                     }
@@ -195,10 +195,10 @@ namespace DatabaseGuard
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Any exception that escapes ends the loop for good. The watcher keeps running.
-                GoldLimiterShared.Helpers.Logger.LogException(ex);
+                Logger.LogException(ex);
             }
         }
     }

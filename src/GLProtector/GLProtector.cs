@@ -31,7 +31,7 @@ namespace GLProtector
         private void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             // ExceptionObject need not be an Exception, so ToString is used rather than a cast.
-            Logger.LogError(Strings.service_crash + e.ExceptionObject.ToString(), new object[0]);
+            Logger.LogError(Strings.service_crash + e.ExceptionObject.ToString());
         }
 
         protected override void OnStart(string[] args)

@@ -65,7 +65,7 @@ namespace TimeSyncService
         private DateTime GetNetworkTime(bool toLocalTime)
         {
             //Извлекаем список опорных серверов точного времени
-            Random random = (new Random(DateTime.Now.Millisecond));
+            Random random = new Random(DateTime.Now.Millisecond);
             //Получаем универсальное (транзитивное на все пояса) время
             DateTime result = DateTime.UtcNow;
             string response = string.Empty;
@@ -91,7 +91,7 @@ namespace TimeSyncService
                 {
                     // Port 13 is the daytime protocol; the whole reply is read as text until the
                     // server closes.
-                    using (System.IO.StreamReader reader = new System.IO.StreamReader((new System.Net.Sockets.TcpClient(servers[random.Next(0, servers.Length)], 13)).GetStream()))
+                    using (StreamReader reader = new StreamReader(new TcpClient(servers[random.Next(0, servers.Length)], 13).GetStream()))
                     {
                         response = reader.ReadToEnd();
                     }
@@ -126,7 +126,7 @@ namespace TimeSyncService
                         break;
                     }
                 }
-                catch (System.Exception)
+                catch (Exception)
                 {
                 }
                 attempt++;
@@ -136,9 +136,9 @@ namespace TimeSyncService
 
         private double GetNetworkUnixTime()
         {
-            Logger.LogNotice(Strings.nt_time_sync_init, new object[0]);
+            Logger.LogNotice(Strings.nt_time_sync_init);
             DateTime networkTime = GetNetworkTime(false);
-            Logger.LogNotice(Strings.nt_time_sync_ok, new object[0]);
+            Logger.LogNotice(Strings.nt_time_sync_ok);
 
             // Times before 1970 are clamped to 0.
             TimeSpan span = networkTime - new DateTime(1970, 1, 1);
@@ -181,7 +181,7 @@ namespace TimeSyncService
             //Подождем минимальным интервал, что б shared memory объект успел проинициализироваться в потоке службы
             Thread.Sleep(2000);
 
-            Logger.LogNotice(Strings.timer_service_start, new object[0]);
+            Logger.LogNotice(Strings.timer_service_start);
             try
             {
                 // Creates a 1024-byte shared block under the timer file name; only the first 8
@@ -203,7 +203,7 @@ namespace TimeSyncService
                     // last seed, so system clock changes do not move it between seeds.
                     currentTime = startTime + elapsedSeconds;
                     secondsSinceSync = elapsedSeconds;
-                    System.Threading.Thread.Sleep(TickIntervalMs);
+                    Thread.Sleep(TickIntervalMs);
                     WriteCurrentTime();
                     // Retries network time only while none has been received and the elapsed time
                     // passes the threshold.
@@ -221,9 +221,9 @@ namespace TimeSyncService
                 // Reached only after a clean Stop. When an exception occurs, the shared memory is
                 // not closed here.
                 sharedMemory.Close();
-                Logger.LogNotice(Strings.timer_service_stop, new object[0]);
+                Logger.LogNotice(Strings.timer_service_stop);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.LogException(ex);
             }

@@ -28,9 +28,9 @@ namespace Timing
         }
 
         [DllImport("Kernel32.dll")]
-        private static extern bool QueryPerformanceCounter(out long p0);
+        private static extern bool QueryPerformanceCounter(out long performanceCount);
         [DllImport("Kernel32.dll")]
-        private static extern bool QueryPerformanceFrequency(out long p0);
+        private static extern bool QueryPerformanceFrequency(out long frequency);
 
         private int startTickCount;
 
@@ -46,8 +46,7 @@ namespace Timing
             // Int subtraction is unchecked by default, so the difference stays correct across
             // TickCount wraparound for spans under about 24.9 days.
             int elapsed = Environment.TickCount - startTick;
-            decimal result = (decimal)elapsed;
-            return result;
+            return elapsed;
         }
     }
 }
