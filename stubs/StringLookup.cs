@@ -1,7 +1,7 @@
 // Stand-in for the obfuscator's hidden string table, which is not part of this source.
 // It hides nothing and decodes nothing: GetString returns the id's number as text, so the
 // log reads "28" where the hidden text would stand.
-namespace YOfJgQyWXd0ibReDTv
+namespace HiddenStrings
 {
     internal static class StringLookup
     {

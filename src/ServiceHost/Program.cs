@@ -4,7 +4,7 @@ using System.Reflection;
 using System.ServiceProcess;
 using GLProtector.Controllers;
 using GoldLimiterShared.Helpers;
-using YOfJgQyWXd0ibReDTv;
+using HiddenStrings;
 
 namespace ServiceHost
 {

@@ -6,7 +6,7 @@ using System.Security.Principal;
 using System.Threading;
 using DatabaseGuard;
 using GoldLimiterShared.Helpers;
-using YOfJgQyWXd0ibReDTv;
+using HiddenStrings;
 
 namespace SiteUpdate
 {
